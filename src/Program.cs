@@ -454,3 +454,29 @@ public static class DiagnosticConfig
     public const string Endpoint="https://203.0.113.10:8447";
     public const string CertificateSha256="3924f3015feeb349d11613e02109b6572afc0cc85b05a12a93ebb60b3c8f089a";
 }
+public class DisplayPlan{
+    public int width;
+    public int height;
+    public int dpi;
+    public bool windowed;
+}
+public static class DisplayLayout
+{
+    [DllImport("user32.dll")]
+    public static extern bool SetProcessDpiAwarenessContext(IntPtr value);
+}
+public static class DiagnosticBridge
+{
+    private static readonly string Installations=Path.GetDirectoryName(DiagnosticQueue.Root);
+    /// <summary>
+    /// The diagnostics folder of the current GameRoot, by the same formula as DiagnosticQueue.Root.
+    /// </summary>
+    public static string Root { get { return Path.Combine(Installations,DiagnosticQueue.Hash(System.Text.Encoding.UTF8.GetBytes(DiagnosticQueue.GameRoot.ToUpperInvariant())).Substring(0,16)); } }
+    public static void Sync()
+    {
+        string endpoint=System.Configuration.ConfigurationManager.AppSettings["DiagnosticsEndpoint"],pin=System.Configuration.ConfigurationManager.AppSettings["DiagnosticsCertificateSha256"];
+        if(!string.IsNullOrEmpty(endpoint))DiagnosticQueue.Endpoint=endpoint;
+        if(!string.IsNullOrEmpty(pin))DiagnosticQueue.Pin=pin;
+        DiagnosticQueue.Sync();
+    }
+}
