@@ -49,7 +49,10 @@ public class MainForm : Form {
   /// </summary>
   void Check(bool then){
     if(checking)return;checking=true;start.Enabled=false;
+    SynchronizationContext ui=SynchronizationContext.Current;
     new Thread(delegate(){
+      // Progress made on this thread reports through the window's context, in order.
+      SynchronizationContext.SetSynchronizationContext(ui);
       try{Repair();Ui(delegate{checking=false;passed=true;start.Enabled=true;status.Text="Ready";if(then)Launch();});}
       catch(Exception e){Fail(e);}
     }){IsBackground=true}.Start();
@@ -65,7 +68,7 @@ public class MainForm : Form {
     journal.Phase="files";
     foreach(Entry entry in release.files){
       string path=Launcher.SafePath(entry.path);int done=journal.Checked;
-      var progress=new Progress<int>(p=>{var s=new FileProgressSnapshot{sequence=Interlocked.Increment(ref sequence),file=p,total=(done*100+p)/release.files.Length,checkedFiles=done,totalFiles=release.files.Length,path=entry.path,phase="files"};Ui(()=>Show(s));});
+      var progress=new Progress<int>(p=>Show(new FileProgressSnapshot{sequence=++sequence,file=p,total=(done*100+p)/release.files.Length,checkedFiles=done,totalFiles=release.files.Length,path=entry.path,phase="files"}));
       if(!verified.Verify(entry,path,progress)){
         // The download goes to a temporary file beside the target and is swapped in only when
         // its size and SHA-256 match the catalog.
