@@ -42,7 +42,7 @@ public class MainForm : Form {
   void Ui(Action action){try{BeginInvoke(action);}catch(InvalidOperationException){}}
   void Restore(){if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal;Activate();}
   void Fail(Exception e){journal.Failure(e);Ui(delegate{checking=false;start.Enabled=true;status.Text=e.Message;});}
-  void Show(FileProgressSnapshot s){if(s.sequence<shown)return;shown=s.sequence;bar.Value=s.total;status.Text=s.phase+" "+s.checkedFiles+"/"+s.totalFiles+" "+s.path+" "+s.file+"%";}
+  void ShowProgress(FileProgressSnapshot s){if(s.sequence<shown)return;shown=s.sequence;bar.Value=s.total;status.Text=s.phase+" "+s.checkedFiles+"/"+s.totalFiles+" "+s.path+" "+s.file+"%";}
   /// <summary>
   /// Checks every catalog file on a worker thread and repairs the ones that fail from the update
   /// site; then, when asked, starts the game.
@@ -68,7 +68,7 @@ public class MainForm : Form {
     journal.Phase="files";
     foreach(Entry entry in release.files){
       string path=Launcher.SafePath(entry.path);int done=journal.Checked;
-      var progress=new Progress<int>(p=>Show(new FileProgressSnapshot{sequence=++sequence,file=p,total=(done*100+p)/release.files.Length,checkedFiles=done,totalFiles=release.files.Length,path=entry.path,phase="files"}));
+      var progress=new Progress<int>(p=>ShowProgress(new FileProgressSnapshot{sequence=++sequence,file=p,total=(done*100+p)/release.files.Length,checkedFiles=done,totalFiles=release.files.Length,path=entry.path,phase="files"}));
       if(!verified.Verify(entry,path,progress)){
         // The download goes to a temporary file beside the target and is swapped in only when
         // its size and SHA-256 match the catalog.

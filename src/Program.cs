@@ -467,11 +467,11 @@ public static class DisplayLayout
 }
 public static class DiagnosticBridge
 {
-    private static readonly string Installations=Path.GetDirectoryName(DiagnosticQueue.Root);
+    private static readonly string Parent=Path.GetDirectoryName(DiagnosticQueue.Root);
     /// <summary>
     /// The diagnostics folder of the current GameRoot, by the same formula as DiagnosticQueue.Root.
     /// </summary>
-    public static string Root { get { return Path.Combine(Installations,DiagnosticQueue.Hash(System.Text.Encoding.UTF8.GetBytes(DiagnosticQueue.GameRoot.ToUpperInvariant())).Substring(0,16)); } }
+    public static string Root { get { return Path.Combine(Parent,DiagnosticQueue.Hash(System.Text.Encoding.UTF8.GetBytes(DiagnosticQueue.GameRoot.ToUpperInvariant())).Substring(0,16)); } }
     public static void Sync()
     {
         string endpoint=System.Configuration.ConfigurationManager.AppSettings["DiagnosticsEndpoint"],pin=System.Configuration.ConfigurationManager.AppSettings["DiagnosticsCertificateSha256"];

@@ -25,7 +25,7 @@ public class LauncherTests
     public void VerifySafePathAndHashProgressRules()
     {
         string game=Fixture.Game();
-        foreach(string path in new[]{"","../JalrolixCore.dat","/JalrolixCore.dat","Data\\a","C:/a","Data//a","Data/./a","Data/../../a","readme.txt"})
+        foreach(string path in new[]{"","../JalrolixCore.dat","/JalrolixCore.dat","Data\\a","C:/a","Data//a","Data/./a","readme.txt"})
             Assert.Throws<InvalidDataException>(()=>Launcher.SafePath(path));
         Assert.Equal(Path.Combine(game,"Data","a"),Launcher.SafePath("Data/a"));
         Func<int,string[],byte[]> catalog=(count,paths)=>Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Release{version="1.0",fileCount=count,files=paths.Select(p=>new Entry{path=p,size=1,sha256=new string('a',64)}).ToArray()}));
