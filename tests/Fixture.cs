@@ -10,6 +10,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization=true)]
 public static class Fixture
 {
+    /// <summary>A key of src/mail-translations.json, whose English text is "Welcome".</summary>
+    public static readonly byte[] MailKey={0xc8,0xaf,0xbf,0xb5,0xc7,0xd5,0xb4,0xcf,0xb4,0xd9};
     public static readonly string Stubs=Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"../../../../stubs"));
     /// <summary>A fresh game folder as Launcher.Root, with its own settings folder.</summary>
     public static string Game()

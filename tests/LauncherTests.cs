@@ -62,7 +62,7 @@ public class LauncherTests
     public void SystemMailRules()
     {
         string game=Fixture.Game(),mail=Path.Combine(game,"UserSet","a.mail"),other=Path.Combine(game,"UserSet","b.mail");
-        byte[] key={0xc8,0xaf,0xbf,0xb5,0xc7,0xd5,0xb4,0xcf,0xb4,0xd9};
+        byte[] key=Fixture.MailKey;
         Func<int,byte[]> text=prefix=>new byte[]{1}.Concat(BitConverter.GetBytes(prefix)).Concat(key).ToArray();
         Directory.CreateDirectory(Path.GetDirectoryName(mail));
         File.WriteAllBytes(mail,text(10));File.WriteAllBytes(other,text(11));

@@ -20,7 +20,7 @@ public class WindowTests
         DateTime same=File.GetLastWriteTimeUtc(Path.Combine(game,"Data","same.txt"));
         Directory.CreateDirectory(Launcher.SettingsFolder);
         File.WriteAllText(Path.Combine(Launcher.SettingsFolder,"display.json"),"{\"Mode\":\"Fullscreen\",\"Resolution\":\"1280 × 1024\",\"Language\":\"en\"}");
-        byte[] key={0xc8,0xaf,0xbf,0xb5,0xc7,0xd5,0xb4,0xcf,0xb4,0xd9};
+        byte[] key=Fixture.MailKey;
         File.WriteAllBytes(Path.Combine(game,"UserSet","system.mail"),BitConverter.GetBytes(key.Length).Concat(key).ToArray());
         int exit=-1;
         Fixture.Site(site,()=>Assert.True(Fixture.Sta(()=>exit=Launcher.Main(new[]{"--resume-start"})).Join(60000)));
