@@ -80,7 +80,8 @@ public sealed class LauncherJournal
             report.duration_ms=Math.Min(604800000L,elapsed.ElapsedMilliseconds);
             // At 128 actions the current batch is queued as its own report and the list is
             // cleared. A long session therefore becomes several reports that share one session_id.
-            if(report.actions.Count>=128)Flush(false);
+            // When the queue refuses the batch, the oldest action is dropped so the list stays at 128.
+            if(report.actions.Count>=128)Flush(false); if(report.actions.Count>=128)report.actions.RemoveAt(0);
             // The code is the exception's HRESULT as 8 uppercase hex digits. For example,
             // -2147024891 becomes "80070005".
             report.actions.Add(new DiagnosticAction{time=report.client_utc,action=action,phase=Phase,result=result,checked_files=Checked,total_files=Total,changed_files=Changed,version=Version,manifest_sha256=Manifest,file_sha256=FileHash,code=error==null?"00000000":((uint)Marshal.GetHRForException(error)).ToString("X8"),error_type=type});
