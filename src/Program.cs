@@ -148,8 +148,8 @@ public class DiagnosticNetwork{
     public int local_port;
     public int remote_port;
 }
-public class DiagnosticAction{public string time; public string action; public string phase; public string result; public int checked_files; public int total_files; public int changed_files; public string version="2026.10.16.6"; public string manifest_sha256=new string('0',64); public string file_sha256=new string('0',64); public string code="00000000"; public string error_type="";}
-public class DiagnosticReport{public string session_id; public string kind; public string engine_sha256; public string client_utc; public string session_started_utc; public long duration_ms; public int game_pid; public int schema=2; public string component="game"; public string launcher_version="2026.10.16.6"; public string diagnostic_version="2026.10.16.6"; public List<DiagnosticAction> actions=new List<DiagnosticAction>();
+public class DiagnosticAction{public string time; public string action; public string phase; public string result; public int checked_files; public int total_files; public int changed_files; public string version=DiagnosticConfig.Version; public string manifest_sha256=new string('0',64); public string file_sha256=new string('0',64); public string code="00000000"; public string error_type="";}
+public class DiagnosticReport{public string session_id; public string kind; public string engine_sha256; public string client_utc; public string session_started_utc; public long duration_ms; public int game_pid; public int schema=2; public string component="game"; public string launcher_version=DiagnosticConfig.Version; public string diagnostic_version=DiagnosticConfig.Version; public List<DiagnosticAction> actions=new List<DiagnosticAction>();
  public string client_version=DiagnosticConfig.Version;public string exit_code="00000000";public DiagnosticDisplay display=new DiagnosticDisplay();
  public List<DiagnosticException> exceptions=new List<DiagnosticException>();public List<DiagnosticEvent> events=new List<DiagnosticEvent>();public List<DiagnosticNetwork> network=new List<DiagnosticNetwork>();}
 public static class DiagnosticQueue
