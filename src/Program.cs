@@ -323,8 +323,8 @@ public static class DiagnosticQueue
     public static void Sync()
     {
         Directory.CreateDirectory(Root);
-        string global="Local\\JalrolixDiagUpload-"+Hash(System.Text.Encoding.UTF8.GetBytes(Root)).Substring(0,16);
-        using (Mutex mutex=new Mutex(false,global))
+        string name="Local\\JalrolixDiagUpload-"+Hash(System.Text.Encoding.UTF8.GetBytes(Root)).Substring(0,16);
+        using (Mutex mutex=new Mutex(false,name))
         {
             bool owned=false;
             try
@@ -388,9 +388,8 @@ public static class DiagnosticQueue
                     }
                 }
                 }
-                foreach(string acknowledgement in Directory.GetFiles(Folder("sent"),"*.ack.json"))
+                foreach(string ack in Directory.GetFiles(Folder("sent"),"*.ack.json"))
                 {
-                    string ack=acknowledgement;
                     // Receipts older than 30 days are removed together with their sent report.
                     if(File.GetLastWriteTimeUtc(ack)<DateTime.UtcNow.AddDays(-30))
                     {

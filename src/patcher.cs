@@ -45,8 +45,8 @@ public static class Launcher {
   public static void Open(string page){ Process.Start(new ProcessStartInfo(Site+"/?page="+page){UseShellExecute=true}); }
   public static void TranslateSystemMail(){
     var src=Assembly.GetExecutingAssembly().GetManifestResourceStream("mail-translations.json"); if(src==null) return;
-    Dictionary<string,string> pairsText; using(var reader=new StreamReader(src)) pairsText=new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(reader.ReadToEnd());
-    var replacements=pairsText.Select(x=>new KeyValuePair<byte[],byte[]>(Enumerable.Range(0,x.Key.Length/2).Select(i=>Convert.ToByte(x.Key.Substring(i*2,2),16)).ToArray(),Encoding.ASCII.GetBytes(x.Value))).ToArray();
+    Dictionary<string,string> pairs; using(var reader=new StreamReader(src)) pairs=new JavaScriptSerializer().Deserialize<Dictionary<string,string>>(reader.ReadToEnd());
+    var replacements=pairs.Select(x=>new KeyValuePair<byte[],byte[]>(Enumerable.Range(0,x.Key.Length/2).Select(i=>Convert.ToByte(x.Key.Substring(i*2,2),16)).ToArray(),Encoding.ASCII.GetBytes(x.Value))).ToArray();
     var dir=Path.Combine(Root,"UserSet"); if(!Directory.Exists(dir)) return;
     foreach(var path in Directory.GetFiles(dir,"*.mail")){
       // Files over 10 MiB are left untouched.
@@ -56,7 +56,7 @@ public static class Launcher {
           KeyValuePair<byte[],byte[]> hit=default(KeyValuePair<byte[],byte[]>);
           // A match needs a 4-byte length prefix in machine byte order equal to the key's length,
           // with the whole key fitting in the remaining data.
-          if(pos+4<=data.Length){uint declared=BitConverter.ToUInt32(data,pos); foreach(var item in replacements) if(declared==(uint)item.Key.Length && declared<=data.Length-pos-4){ bool same=true; for(int i=0;i<item.Key.Length;i++) if(data[pos+4+i]!=item.Key[i]){same=false;break;} if(same){hit=item;break;} }}
+          if(pos+4<=data.Length){uint declared=BitConverter.ToUInt32(data,pos); foreach(var item in replacements) if(declared==item.Key.Length && declared<=data.Length-pos-4){ bool same=true; for(int i=0;i<item.Key.Length;i++) if(data[pos+4+i]!=item.Key[i]){same=false;break;} if(same){hit=item;break;} }}
           // The prefix is rewritten to the replacement's length. On no match, one byte is copied
           // and the scan moves on by one, so a match can start at any offset.
           if(hit.Key!=null){byte[] len=BitConverter.GetBytes(hit.Value.Length); output.Write(len,0,4);output.Write(hit.Value,0,hit.Value.Length);pos+=4+hit.Key.Length;changed=true;}else output.WriteByte(data[pos++]);
